@@ -45,10 +45,14 @@ public sealed class RobocopyProcessRunner : IRobocopyProcessRunner
             startInfo.ArgumentList.Add(argument);
         }
 
+        if (token.IsCancellationRequested)
+        {
+            return new RobocopyResult(CancelledExitCode, null, null);
+        }
+
         using var process = new Process { StartInfo = startInfo };
         try
         {
-            token.ThrowIfCancellationRequested();
             process.Start();
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
