@@ -50,7 +50,7 @@ public sealed class ManifestDb
         Execute(Schema);
     }
 
-    public SqliteConnection Open()
+    internal SqliteConnection Open()
     {
         var connection = new SqliteConnection(_connectionString);
         connection.Open();

@@ -25,7 +25,7 @@ public interface IRobocopyProcessRunner
 /// <summary>Starts robocopy by name from PATH and reads its output line by line.</summary>
 public sealed class RobocopyProcessRunner : IRobocopyProcessRunner
 {
-    public const int NotStartedExitCode = -2;
+    private const int NotStartedExitCode = -2;
     public const int CancelledExitCode = -1;
 
     public async Task<RobocopyResult> RunAsync(
