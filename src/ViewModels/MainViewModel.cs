@@ -991,6 +991,8 @@ public sealed class MainViewModel : ObservableObject
         RunRecord? latest = _repository.GetLatestRun();
         if (latest == null)
         {
+            // The run id from an earlier manifest would not belong to this database.
+            _currentRunId = null;
             StatusText = "That manifest has no runs in it.";
             return;
         }
@@ -1618,9 +1620,16 @@ ActiveJobs = [];
 
         // This call passes no limit, so the export covers every discrepancy, not just the
         // displayed 5,000.
-        List<DiscrepancyRecord> records = _repository.GetDiscrepancies(_currentRunId.Value);
-        DiscrepancyCsvExporter.Export(records, dialog.FileName);
-        StatusText = $"Exported {records.Count:N0} discrepancies to {dialog.FileName}.";
+        try
+        {
+            List<DiscrepancyRecord> records = _repository.GetDiscrepancies(_currentRunId.Value);
+            DiscrepancyCsvExporter.Export(records, dialog.FileName);
+            StatusText = $"Exported {records.Count:N0} discrepancies to {dialog.FileName}.";
+        }
+        catch (Exception ex)
+        {
+            StatusText = "Could not export discrepancies: " + ex.Message;
+        }
     }
 
     /// Opens a chunk's robocopy log from disk. The path is whatever the
@@ -1652,24 +1661,31 @@ ActiveJobs = [];
             return;
         }
 
-        // The writer stays open until the method returns; each chunk log is read whole into
+        // The writer stays open until the export ends; each chunk log is read whole into
         // memory.
-        using var writer = new StreamWriter(dialog.FileName, append: false);
-        foreach (ChunkRowViewModel row in Chunks)
+        try
         {
-            // Chunks whose log was never written, or has since been deleted, are left out without
-            // a marker.
-            if (row.LogPath is null || !File.Exists(row.LogPath))
+            using var writer = new StreamWriter(dialog.FileName, append: false);
+            foreach (ChunkRowViewModel row in Chunks)
             {
-                continue;
+                // Chunks whose log was never written, or has since been deleted, are left out without
+                // a marker.
+                if (row.LogPath is null || !File.Exists(row.LogPath))
+                {
+                    continue;
+                }
+
+                writer.WriteLine($"===== Chunk {row.ChunkId}: {row.SubtreePath} (exit {row.ExitCode}) =====");
+                writer.WriteLine(File.ReadAllText(row.LogPath));
+                writer.WriteLine();
             }
 
-            writer.WriteLine($"===== Chunk {row.ChunkId}: {row.SubtreePath} (exit {row.ExitCode}) =====");
-            writer.WriteLine(File.ReadAllText(row.LogPath));
-            writer.WriteLine();
+            StatusText = "Exported consolidated log to " + dialog.FileName + ".";
         }
-
-        StatusText = "Exported consolidated log to " + dialog.FileName + ".";
+        catch (Exception ex)
+        {
+            StatusText = "Could not export consolidated log: " + ex.Message;
+        }
     }
 
     private long? _currentRunId;
