@@ -1385,7 +1385,6 @@ ActiveJobs = new ObservableCollection<ActivityRowViewModel>(
                 }
             }), 250);
 
-        const int maxVerifiedDirectoryRows = MaxVerifiedDirectoryRows;
         var directoryProgress = new Progress<IReadOnlyList<VerifiedDirectory>>(batch =>
         {
             // The whole batch is counted before the cap check, so the counter stays exact when
@@ -1395,7 +1394,7 @@ ActiveJobs = new ObservableCollection<ActivityRowViewModel>(
             {
                 // Rows stop at the cap for the rest of the run, while the counter above keeps
                 // going.
-                if (VerifiedDirectories.Count >= maxVerifiedDirectoryRows)
+                if (VerifiedDirectories.Count >= MaxVerifiedDirectoryRows)
                 {
                     break; // The counter keeps counting past the cap.
                 }
@@ -1421,12 +1420,11 @@ ActiveJobs = [];
 
         bool listTruncated = LoadDiscrepancies();
 
-        // The 10_000 literal matches MaxVerifiedDirectoryRows; change both together.
         StatusText =
             $"Verify complete: {DirectoriesVerified:N0} folders, {Matched:N0} matched, {Mismatched:N0} mismatched, " +
             $"{MissingInDest:N0} missing in dest, {MissingInSource:N0} missing in source, {VerifyErrors:N0} errors." +
             (listTruncated ? $" (Discrepancy list shows the first {MaxDiscrepancyRows:N0} — Export CSV for the full set.)" : "") +
-            (DirectoriesVerified > 10_000 ? $" (Folder list shows the first {MaxVerifiedDirectoryRows:N0}.)" : "") +
+            (DirectoriesVerified > MaxVerifiedDirectoryRows ? $" (Folder list shows the first {MaxVerifiedDirectoryRows:N0}.)" : "") +
             " Total time: " + RunElapsedDisplay + ".";
     }
 
