@@ -1253,7 +1253,7 @@ public sealed class MainViewModel : ObservableObject
 
                 FilesCopiedActual = snapshot.LiveFilesCopied;
 
-// One rebuild per throttle window, not per chunk start/end.
+                // One rebuild per throttle window, not per chunk start/end.
                 ActiveJobs = new ObservableCollection<ActivityRowViewModel>(
                     snapshot.Running.OrderBy(a => a.ChunkId).Select(a => new ActivityRowViewModel(a)));
 
@@ -1276,7 +1276,7 @@ public sealed class MainViewModel : ObservableObject
             // The flag must be cleared before ActiveJobs is emptied, so any snapshot still queued
             // returns early instead of bringing the rows back.
             copyActive = false;
-ActiveJobs = [];
+            ActiveJobs = [];
             ActivitySummary = "Idle — no jobs running.";
         }
 
@@ -1367,7 +1367,7 @@ ActiveJobs = [];
                     return;
                 }
 
-ActiveJobs = new ObservableCollection<ActivityRowViewModel>(
+                ActiveJobs = new ObservableCollection<ActivityRowViewModel>(
                     snapshot.Running.OrderBy(a => a.ChunkId).Select(a => new ActivityRowViewModel(a)));
 
                 double elapsedSeconds = Math.Max(1.0, verifyStopwatch.Elapsed.TotalSeconds);
@@ -1410,7 +1410,7 @@ ActiveJobs = new ObservableCollection<ActivityRowViewModel>(
         finally
         {
             verifyActive = false;
-ActiveJobs = [];
+            ActiveJobs = [];
             ActivitySummary = "Idle — no jobs running.";
         }
 
